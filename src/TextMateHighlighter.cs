@@ -151,11 +151,12 @@ public sealed class TextMateHighlighter : CodeHighlighter
                 var run = new Run(text.Substring(startIndex, len));
                 try
                 {
-                    // Every matched rule is applied in turn, so a later rule overrides colours and
-                    // styles set by an earlier one for the same run.
+                    // Match lists the innermost scope's rules first, so they are applied from the
+                    // last to the first: the innermost scope's colours and styles win.
                     var matched = _textMateTheme.Match(token.Scopes);
-                    foreach (var themeRule in matched)
+                    for (int i = matched.Count - 1; i >= 0; i--)
                     {
+                        var themeRule = matched[i];
                         // A colour id of 0 means the rule sets no colour, so the run keeps its
                         // inherited brush.
                         if (themeRule.foreground != 0)
