@@ -1,6 +1,4 @@
-using System;
 using System.Linq;
-using Avalonia.Controls;
 using Avalonia.Controls.Documents;
 using Avalonia.Media;
 using Markdig;
