@@ -121,8 +121,8 @@ public sealed class TextMateHighlighter : CodeHighlighter
 
         // A missing language tag maps to "source", which is passed to the extension lookup like
         // any other value.
-        string requestedScope = MapToExtension(language ?? string.Empty);
-        Language? lang = _registryOptions.GetLanguageByExtension(requestedScope);
+        string extension = MapToExtension(language ?? string.Empty);
+        Language? lang = _registryOptions.GetLanguageByExtension(extension);
         // An unknown language still shows the code, as a single plain run with no colouring.
         if (lang == null)
         {
